@@ -1,8 +1,10 @@
 using System;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.Security;
 using System.Runtime.InteropServices;
@@ -85,7 +87,7 @@ sealed class Identity : IDisposable
             using (var hash = SHA256.Create())
                 signature = key.SignData(info, hash);
             var bytes = Der(0x30, info, algorithm, Bits(signature));
-            return new Identity(new X509Certificate2(bytes) { PrivateKey = key }, Random(32), key);
+            return new Identity(new X509Certificate2(bytes).CopyWithPrivateKey(key), Random(32), key);
         }
         catch
         {
@@ -433,5 +435,79 @@ sealed class ApkDownload : IDisposable
     {
         closing = true;
         listener.Stop();
+    }
+}
+
+sealed class MainForm : Form
+{
+    internal readonly Label Download, Pairing, Status;
+    private readonly Identity identity = Identity.Load();
+    private readonly ApkDownload apk = new ApkDownload(
+        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ApkDownload.Name));
+    private readonly FileInbox inbox;
+
+    [STAThread]
+    static void Main()
+    {
+        MainForm form;
+        try { form = new MainForm(); }
+        catch (InvalidDataException e)
+        {
+            MessageBox.Show(e.Message, "局域镜像");
+            return;
+        }
+        Application.Run(form);
+    }
+
+    internal MainForm()
+    {
+        var address = Address();
+        Text = "局域镜像";
+        ClientSize = new Size(660, 400);
+        Download = Code(ApkDownload.Url(address), ApkDownload.Url(address), 10);
+        Pairing = Code(PairingText(address, identity), "用手机端扫码配对", 330);
+        Status = new Label { Text = "等待手机发送文件", Location = new Point(10, 360), Size = new Size(640, 30) };
+        Controls.AddRange(new Control[] { Download, Pairing, Status });
+        // FileInbox reports from its own thread, so the text is handed to the UI thread.
+        inbox = new FileInbox(identity, text => BeginInvoke((Action)(() => Status.Text = text)));
+    }
+
+    // The phone reaches the computer at the IPv4 address of the first interface that is up and
+    // not loopback.
+    internal static IPAddress Address()
+    {
+        return NetworkInterface.GetAllNetworkInterfaces()
+            .Where(n => n.OperationalStatus == OperationalStatus.Up &&
+                        n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+            .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;
+    }
+
+    // One line: the address, the inbox port, the secret in Base64 and the SHA-256 of the
+    // certificate in hex, separated by spaces. The phone pins the certificate by that hash.
+    internal static string PairingText(IPAddress address, Identity identity)
+    {
+        using (var hash = SHA256.Create())
+            return address + " " + FileInbox.Port + " " + Convert.ToBase64String(identity.Secret) + " " +
+                   BitConverter.ToString(hash.ComputeHash(identity.Certificate.RawData)).Replace("-", "");
+    }
+
+    private static Label Code(string text, string caption, int left)
+    {
+        var writer = new BarcodeWriter { Format = BarcodeFormat.QR_CODE };
+        writer.Options.Width = writer.Options.Height = 300;
+        return new Label
+        {
+            Image = writer.Write(text), Text = caption, Location = new Point(left, 10), Size = new Size(320, 340),
+            ImageAlign = ContentAlignment.TopCenter, TextAlign = ContentAlignment.BottomCenter
+        };
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        inbox.Dispose();
+        apk.Dispose();
+        identity.Dispose();
+        base.OnFormClosed(e);
     }
 }
