@@ -462,9 +462,10 @@ sealed class MainForm : Form
     internal MainForm()
     {
         var address = Address();
+        var url = ApkDownload.Url(address);
         Text = "局域镜像";
         ClientSize = new Size(660, 400);
-        Download = Code(ApkDownload.Url(address), ApkDownload.Url(address), 10);
+        Download = Code(url, url, 10);
         Pairing = Code(PairingText(address, identity), "用手机端扫码配对", 330);
         Status = new Label { Text = "等待手机发送文件", Location = new Point(10, 360), Size = new Size(640, 30) };
         Controls.AddRange(new Control[] { Download, Pairing, Status });
