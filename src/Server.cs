@@ -369,6 +369,8 @@ sealed class ApkDownload : IDisposable
             catch (SocketException) { if (closing) return; }
             catch (IOException) { }
             catch (ObjectDisposedException) { return; }
+            // Dispose may stop the listener between the closing check and the accept call.
+            catch (InvalidOperationException) { return; }
         }
     }
 
