@@ -359,11 +359,11 @@ sealed class ApkDownload : IDisposable
         {
             try
             {
-                using (var socket = listener.AcceptTcpClient())
+                using (var client = listener.AcceptTcpClient())
                 {
-                    socket.ReceiveTimeout = 3500;
-                    socket.SendTimeout = 5000;
-                    Serve(socket.GetStream());
+                    client.ReceiveTimeout = 3500;
+                    client.SendTimeout = 5000;
+                    Serve(client.GetStream());
                 }
             }
             catch (SocketException) { if (closing) return; }
@@ -422,12 +422,12 @@ sealed class ApkDownload : IDisposable
 
     private static void WriteHeader(NetworkStream stream, string status, int length, bool isApk)
     {
-        var contentType = isApk
+        var apkHeaders = isApk
             ? "Content-Type: application/vnd.android.package-archive\r\n" +
               "Content-Disposition: attachment; filename=\"" + Name + "\"\r\n"
             : "";
         var header = Encoding.ASCII.GetBytes(
-            "HTTP/1.1 " + status + "\r\n" + contentType +
+            "HTTP/1.1 " + status + "\r\n" + apkHeaders +
             "Content-Length: " + length.ToString(CultureInfo.InvariantCulture) + "\r\n" +
             "Cache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\n\r\n");
         stream.Write(header, 0, header.Length);
